@@ -171,8 +171,6 @@ namespace EvdeLix
                         textSource = sr.ReadToEnd();
                         sr.Close();
                         stm.Close();
-
-                        req.IfModifiedSince = webResCurrent.LastModified;
 					break;
                     }
 			case HttpStatusCode.NotModified:

@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace EvdeLix.Tests
+{
+	/// <summary>
+	/// Runs Keystone against the board stand-in, with a Solonaway filled as EyePopper fills it.
+	/// </summary>
+	public class KeystoneTests
+	{
+		string strFolder;
+
+		/// <summary>
+		/// Serves one thread titled "解説 実況スレ" beside a decoy thread, and returns the settings
+		/// that find it.
+		/// </summary>
+		Keystone.Solonaway StartBoard(string strQuerist, params string[] listPost)
+		{
+			strFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(strFolder);
+			File.WriteAllText(Path.Combine(strFolder, "200.dat"), Post("名無しさん", "", "x") + "実況 雑談スレ\n");
+			listPost[0] += "解説 実況スレ";
+			File.WriteAllLines(Path.Combine(strFolder, "100.dat"), listPost);
+
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			string strPrefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+			probe.Stop();
+			BoardServer.Board.Start(strPrefix, strFolder);
+
+			Keystone.Solonaway solona = new Keystone.Solonaway();
+			solona.uriSubback = strPrefix + "board/subback.html";
+			solona.uriThreadBase = strPrefix + "test/read.cgi/board/";
+			solona.keysThread = new List<string>("実況,解説".Split(','));
+			solona.keysMaster = new List<string>("◆Kai".Split(','));
+			solona.keysQuerist = new List<string>(strQuerist.Split(','));
+			return solona;
+		}
+
+		static string Post(string strName, string strMail, string strBody)
+		{
+			return strName + "<>" + strMail + "<>2026/12/13 ID:abc<>" + strBody + "<>";
+		}
+
+		void Append(string strName, string strMail, string strBody)
+		{
+			File.AppendAllText(Path.Combine(strFolder, "100.dat"), Post(strName, strMail, strBody) + "\n");
+		}
+
+		static int[] Numbers(LinkedList<Keystone.Kodama> list)
+		{
+			return list.Select(res => res.nRes).ToArray();
+		}
+
+		[Fact]
+		public void WatchesThreadAndSortsPosts()
+		{
+			Keystone keystone = new Keystone(StartBoard("質問",
+				Post("解説 ◆Kai", "", "hello"),
+				Post("質問者", "", "q1"),
+				Post("解説 ◆Kai", "", "line1 <br> <b>&gt;&gt;2</b> ok"),
+				Post("質問者", "", "q2"),
+				Post("名無しさん", "sage", "reply")));
+			Assert.Equal("解説 実況スレ", keystone.GetTitle());
+
+			Assert.True(keystone.Update());
+			Assert.Equal("[3] 解説 ◆Kai", keystone.GetCurrentMasterName());
+			Assert.Equal("line1 \n>>2 ok", keystone.GetCurrentMasterBody());
+			Assert.Equal(new[] { 4 }, Numbers(keystone.GetCurrentQuerist()));
+			Assert.Equal(new[] { 5 }, Numbers(keystone.GetCurrentAudience()));
+			Assert.Equal(Keystone.Kris.PTYPE_AUDIENCE, keystone.CheckLatestPoster());
+			Assert.False(keystone.Update());
+
+			Append("質問者", "", "q3");
+			Assert.True(keystone.Update());
+			Assert.Equal(new[] { 4, 6 }, Numbers(keystone.GetCurrentQuerist()));
+
+			Append("解説 ◆Kai", "", "answer");
+			Assert.True(keystone.Update());
+			Assert.Equal("[7] 解説 ◆Kai", keystone.GetCurrentMasterName());
+			Assert.Empty(keystone.GetCurrentQuerist());
+			Assert.Empty(keystone.GetCurrentAudience());
+			Assert.Equal(Keystone.Kris.PTYPE_MASTER, keystone.CheckLatestPoster());
+			Assert.Equal("\\\\>>7", keystone.MakeHyperLink(">>7"));
+		}
+
+		[Fact]
+		public void KeywordsFittingNoThreadFindNothing()
+		{
+			Keystone.Solonaway solona = StartBoard("質問", Post("解説 ◆Kai", "", "hello"));
+			solona.keysThread.Add("将棋");
+			Keystone keystone = new Keystone(solona);
+			Assert.Null(keystone.GetTitle());
+			Assert.False(keystone.Update());
+		}
+	}
+}
