@@ -72,7 +72,7 @@ namespace EvdeLix
 			rexTitleFilter = new Regex("(\\d+)\\s*: (.*) \\((\\d+)\\)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 			rexTagFilter = new Regex("<.*?>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
 			rexHeaderFilter = new Regex("^[<br>| ]*", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
-			rexTrailerFilter = new Regex("[<br>| ]*$", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
+			rexTrailerFilter = new Regex("(<br>| )*$", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
 			// The constructor already goes to the network, so a new instance starts with the title
 			// and post count filled in when online.
 			PickupThread();
@@ -104,10 +104,10 @@ namespace EvdeLix
 			int master = resCurrentMaster.nRes;
 			int querist = 0;
 			int audience = 0;
-			// Both lists hold posts in ascending order, so First is the lowest-numbered post after
-			// the master.
-			querist = ((listResQuerist.Count > 0) ? listResQuerist.First.Value.nRes : 0);
-			audience = ((listResAudience.Count > 0) ? listResAudience.First.Value.nRes : 0);
+			// Both lists hold posts in ascending order, so Last is the newest post after the
+			// master.
+			querist = ((listResQuerist.Count > 0) ? listResQuerist.Last.Value.nRes : 0);
+			audience = ((listResAudience.Count > 0) ? listResAudience.Last.Value.nRes : 0);
 			if (master > querist && master > audience) {
 				return Kris.PTYPE_MASTER;
 			}
@@ -223,7 +223,7 @@ namespace EvdeLix
 				newKodama.strMailto = match.Groups[4].Value;
 				newKodama.bSage = (newKodama.strMailto.Contains("sage") ? true : false);
 				// The name group depends on which branch of the post pattern matched.
-				int nNameIndex = (newKodama.bSage ? 5 : 3);
+				int nNameIndex = (match.Groups[5].Success ? 5 : 3);
 				newKodama.strName = match.Groups[nNameIndex].Value.Replace(" </b>", " ").Replace(" <b>", "");
 				if (newKodama.strName.Contains("◆"))
 					newKodama.strTrip = newKodama.strName.Substring(newKodama.strName.IndexOf("◆"));
@@ -280,7 +280,7 @@ namespace EvdeLix
 					continue;
 				// 名前欄のキーワードでMaster/Querist に見つからないレス
 				if (! CheckKeys2(res.strName, solona.keysMaster)
-					&& ! CheckKeys(res.strName, solona.keysQuerist)) {
+					&& ! CheckKeys2(res.strName, solona.keysQuerist)) {
 					listResAudience.AddFirst(res);
 				}
 			}

@@ -89,6 +89,36 @@ namespace EvdeLix.Tests
 		}
 
 		[Fact]
+		public void ReadsNamesAndBodiesWhole()
+		{
+			Keystone keystone = new Keystone(StartBoard("質問",
+				Post("解説 ◆Kai", "age", "I am a member"),
+				Post("名無しさん", "sage", "<a href=\"../test/read.cgi/board/100/1\" target=\"_blank\">&gt;&gt;1</a>")));
+			Assert.True(keystone.Update());
+			Assert.Equal("[1] 解説 ◆Kai", keystone.GetCurrentMasterName());
+			Assert.Equal("I am a member", keystone.GetCurrentMasterBody());
+			Assert.Equal(">>1", keystone.GetCurrentAudience().First.Value.strBody);
+		}
+
+		[Fact]
+		public void SortsQuestionsByAnyKeywordAndTellsNewestPoster()
+		{
+			Keystone keystone = new Keystone(StartBoard("質問,初心者",
+				Post("解説 ◆Kai", "", "a"),
+				Post("解説 ◆Kai", "", "b"),
+				Post("解説 ◆Kai", "", "c"),
+				Post("解説 ◆Kai", "", "d"),
+				Post("質問者", "", "q1"),
+				Post("名無しさん", "sage", "r1"),
+				Post("名無しさん", "sage", "r2"),
+				Post("初心者", "", "q2")));
+			Assert.True(keystone.Update());
+			Assert.Equal(new[] { 5, 8 }, Numbers(keystone.GetCurrentQuerist()));
+			Assert.Equal(new[] { 6, 7 }, Numbers(keystone.GetCurrentAudience()));
+			Assert.Equal(Keystone.Kris.PTYPE_QUERIST, keystone.CheckLatestPoster());
+		}
+
+		[Fact]
 		public void KeywordsFittingNoThreadFindNothing()
 		{
 			Keystone.Solonaway solona = StartBoard("質問", Post("解説 ◆Kai", "", "hello"));
