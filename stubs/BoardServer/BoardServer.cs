@@ -40,7 +40,7 @@ namespace BoardServer
 		{
 			string strPath = context.Request.Url.AbsolutePath;
 			string strKey = strPath.TrimEnd('/');
-			strKey = strKey.Substring(strKey.LastIndexOf('/') + 1);
+			string strFile = Path.Combine(strFolder, strKey.Substring(strKey.LastIndexOf('/') + 1) + ".dat");
 			StringBuilder sb = new StringBuilder();
 
 			if (strPath.EndsWith("subback.html")) {
@@ -51,8 +51,8 @@ namespace BoardServer
 					sb.AppendFormat("<a href=\"{0}/l50\">{1}: {2} ({3})</a><br>\n",
 						Path.GetFileNameWithoutExtension(files[i].Name), i + 1, SplitPost(listPost[0])[4], listPost.Length);
 				}
-			} else if (File.Exists(Path.Combine(strFolder, strKey + ".dat"))) {
-				string[] listPost = File.ReadAllLines(Path.Combine(strFolder, strKey + ".dat"), Encoding.UTF8);
+			} else if (File.Exists(strFile)) {
+				string[] listPost = File.ReadAllLines(strFile, Encoding.UTF8);
 				for (int i = 0; i < listPost.Length; i++) {
 					// name<>mail<>date ID:id<>body<>title
 					string[] fields = SplitPost(listPost[i]);
