@@ -135,9 +135,16 @@ namespace EvdeLix
 				return false;
 			}
 			Get(webReqCurrent);
+			if (stat != Sanctus.STAT_OK) {
+				return false;
+			}
 
 			ListupRes();
 			CheckCurrentMaster();
+			// 解説者のレスがまだなければ知らせるものもない
+			if (resCurrentMaster == null) {
+				return false;
+			}
 			MakeQueristList();
 			MakeAudienceList();
 
@@ -157,9 +164,21 @@ namespace EvdeLix
 			return result;
 		}
 
+		/// <summary>
+		/// Sets stat to STAT_OK only when textSource holds the page just fetched.
+		/// </summary>
 		void Get(HttpWebRequest req)
 		{
-			webResCurrent = (HttpWebResponse)req.GetResponse();
+			stat = Sanctus.STAT_ERROR;
+			try {
+				webResCurrent = (HttpWebResponse)req.GetResponse();
+			} catch (WebException e) {
+				// 304 and HTTP errors come as exceptions carrying the response; a network error has none.
+				webResCurrent = (HttpWebResponse)e.Response;
+				if (webResCurrent == null) {
+					return;
+				}
+			}
 			// The forum pages are decoded as Shift_JIS.
 			Encoding cEnc = Encoding.GetEncoding("Shift_JIS");
 
@@ -171,11 +190,14 @@ namespace EvdeLix
                         textSource = sr.ReadToEnd();
                         sr.Close();
                         stm.Close();
+					stat = Sanctus.STAT_OK;
 					break;
                     }
 			case HttpStatusCode.NotModified:
+					stat = Sanctus.STAT_NOTMODIFIED;
 					break;
 			}
+			webResCurrent.Close();
 		}
 
 		void PickupThread()
@@ -186,6 +208,9 @@ namespace EvdeLix
 			}
 
 			Get(webReqSubback);
+			if (stat != Sanctus.STAT_OK) {
+				return;
+			}
 
 			Match match = rexLinkFilter.Match(textSource);
 			while (match.Success) {

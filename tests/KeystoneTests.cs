@@ -127,5 +127,31 @@ namespace EvdeLix.Tests
 			Assert.Null(keystone.GetTitle());
 			Assert.False(keystone.Update());
 		}
+
+		[Fact]
+		public void FailedFetchOrNoCommentatorPopsNothing()
+		{
+			Keystone.Solonaway solona = StartBoard("質問", Post("名無しさん", "", "start"));
+			Keystone keystone = new Keystone(solona);
+			Append("名無しさん", "sage", "wait");
+			Assert.False(keystone.Update());
+			Append("解説 ◆Kai", "", "hello");
+			Assert.True(keystone.Update());
+			Assert.Equal("[3] 解説 ◆Kai", keystone.GetCurrentMasterName());
+
+			// A base that names no thread gets 404 for the thread page.
+			solona.uriThreadBase += "0";
+			Append("名無しさん", "sage", "r1");
+			Assert.False(keystone.Update());
+
+			// Nothing listens here any more once the probe has stopped.
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			solona.uriSubback = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/board/subback.html";
+			probe.Stop();
+			Keystone keystoneDown = new Keystone(solona);
+			Assert.Null(keystoneDown.GetTitle());
+			Assert.False(keystoneDown.Update());
+		}
 	}
 }
