@@ -26,13 +26,13 @@ namespace EvdeLix
         HttpWebRequest webReqSubback;
 		HttpWebRequest webReqCurrent;
 		HttpWebResponse webResCurrent;
-		Kodama resCurrentMaster;
+		Res resCurrentMaster;
 		Solonaway solona;
 		
-		LinkedList<Kodama> listRes;
-		LinkedList<Kodama> listResQuerist;
-		LinkedList<Kodama> listResAudience;
-		Kodama resLast;
+		LinkedList<Res> listRes;
+		LinkedList<Res> listResQuerist;
+		LinkedList<Res> listResAudience;
+		Res resLast;
 		Regex rexLinkFilter;
 		Regex rexResFilter;
 		Regex rexTitleFilter;
@@ -56,7 +56,7 @@ namespace EvdeLix
 
 			solona = param;
 
-			listRes = new LinkedList<Kodama>();
+			listRes = new LinkedList<Res>();
 			listResQuerist = null;
 			listResAudience = null;
 			resLast = null;
@@ -87,13 +87,13 @@ namespace EvdeLix
 		public string GetCurrentMasterBody() {
 			return resCurrentMaster.strBody;
 		}
-		public Kodama GetCurrentMaster() {
+		public Res GetCurrentMaster() {
 			return resCurrentMaster;
 		}
-		public LinkedList<Kodama> GetCurrentQuerist() {
+		public LinkedList<Res> GetCurrentQuerist() {
 			return listResQuerist;
 		}
-		public LinkedList<Kodama> GetCurrentAudience() {
+		public LinkedList<Res> GetCurrentAudience() {
 			return listResAudience;
 		}
 		/// <summary>
@@ -237,37 +237,37 @@ namespace EvdeLix
 		{
 			Match match = rexResFilter.Match(textSource);
 			while (match.Success) {
-				Kodama newKodama = new Kodama();
-				newKodama.nRes = int.Parse(match.Groups[1].Value);
+				Res newRes = new Res();
+				newRes.nRes = int.Parse(match.Groups[1].Value);
 				// 取得済みのレスならスルー
-				if (resLast != null && newKodama.nRes <= resLast.nRes) {
+				if (resLast != null && newRes.nRes <= resLast.nRes) {
 					match = match.NextMatch();
 					continue;
 				}
 
-				newKodama.strMailto = match.Groups[4].Value;
-				newKodama.bSage = (newKodama.strMailto.Contains("sage") ? true : false);
+				newRes.strMailto = match.Groups[4].Value;
+				newRes.bSage = (newRes.strMailto.Contains("sage") ? true : false);
 				// The name group depends on which branch of the post pattern matched.
 				int nNameIndex = (match.Groups[5].Success ? 5 : 3);
-				newKodama.strName = match.Groups[nNameIndex].Value.Replace(" </b>", " ").Replace(" <b>", "");
-				if (newKodama.strName.Contains("◆"))
-					newKodama.strTrip = newKodama.strName.Substring(newKodama.strName.IndexOf("◆"));
-				newKodama.strTime = match.Groups[6].Value;
-				newKodama.strId = match.Groups[7].Value;
-				newKodama.strBody = CleanUpResBody(match.Groups[8].Value.Trim());
+				newRes.strName = match.Groups[nNameIndex].Value.Replace(" </b>", " ").Replace(" <b>", "");
+				if (newRes.strName.Contains("◆"))
+					newRes.strTrip = newRes.strName.Substring(newRes.strName.IndexOf("◆"));
+				newRes.strTime = match.Groups[6].Value;
+				newRes.strId = match.Groups[7].Value;
+				newRes.strBody = CleanUpResBody(match.Groups[8].Value.Trim());
 
 				// AddFirst keeps listRes newest first.
-				listRes.AddFirst(newKodama);
-				resLast = newKodama;
+				listRes.AddFirst(newRes);
+				resLast = newRes;
 				match = match.NextMatch();
 			}
 		}
 
 		void CheckCurrentMaster()
 		{
-			LinkedList<Kodama>.Enumerator itr = listRes.GetEnumerator();
+			LinkedList<Res>.Enumerator itr = listRes.GetEnumerator();
 			while (itr.MoveNext()) {
-				Kodama res = itr.Current;
+				Res res = itr.Current;
 				// 解説者キーワード入りのレス
 				if (CheckKeys2(res.strName, solona.keysMaster)) {
 					resCurrentMaster = res;
@@ -278,11 +278,11 @@ namespace EvdeLix
 
 		void MakeQueristList()
 		{
-			listResQuerist = new LinkedList<Kodama>();
+			listResQuerist = new LinkedList<Res>();
 
-			LinkedList<Kodama>.Enumerator itr = listRes.GetEnumerator();
+			LinkedList<Res>.Enumerator itr = listRes.GetEnumerator();
 			while (itr.MoveNext()) {
-				Kodama res = itr.Current;
+				Res res = itr.Current;
 				if (res.nRes <= resCurrentMaster.nRes)
 					continue;
 				// 質問者キーワード入りのレス
@@ -296,11 +296,11 @@ namespace EvdeLix
 
 		void MakeAudienceList()
 		{
-			listResAudience = new LinkedList<Kodama>();
+			listResAudience = new LinkedList<Res>();
 
-			LinkedList<Kodama>.Enumerator itr = listRes.GetEnumerator();
+			LinkedList<Res>.Enumerator itr = listRes.GetEnumerator();
 			while (itr.MoveNext()) {
-				Kodama res = itr.Current;
+				Res res = itr.Current;
 				if (res.nRes <= resCurrentMaster.nRes)
 					continue;
 				// 名前欄のキーワードでMaster/Querist に見つからないレス
@@ -364,7 +364,7 @@ namespace EvdeLix
 		    public List<string> keysQuerist;
 		}
 
-		public class Kodama {
+		public class Res {
 			public int nRes;
 			public bool bSage;
 			public string strMailto;

@@ -51,7 +51,7 @@ namespace EvdeLix.Tests
 			File.AppendAllText(Path.Combine(strFolder, "100.dat"), Post(strName, strMail, strBody) + "\n");
 		}
 
-		static int[] Numbers(LinkedList<Keystone.Kodama> list)
+		static int[] Numbers(LinkedList<Keystone.Res> list)
 		{
 			return list.Select(res => res.nRes).ToArray();
 		}
