@@ -61,10 +61,10 @@ namespace EvdeLix
 
 			ToolTipIcon icon = ToolTipIcon.None;
 			switch (keystone.CheckLatestPoster()) {
-			case Keystone.Kris.PTYPE_MASTER:
+			case Keystone.PosterType.PTYPE_MASTER:
 				icon = ToolTipIcon.Info;
 				break;
-			case Keystone.Kris.PTYPE_QUERIST:
+			case Keystone.PosterType.PTYPE_QUERIST:
 				icon = ToolTipIcon.Warning;
 				break;
 			}

@@ -17,7 +17,7 @@ namespace EvdeLix
 		string uriThread;
 		string textSource;
 		string strTitle;
-		Sanctus stat;
+		Status stat;
 
 		int nThread;
 		int nTotalRes;
@@ -44,7 +44,7 @@ namespace EvdeLix
 			uriThread = null;
 			textSource = null;
 			strTitle = null;
-			stat = Sanctus.STAT_OK;
+			stat = Status.STAT_OK;
 
 			nThread = 0;
 			nTotalRes = 0;
@@ -100,7 +100,7 @@ namespace EvdeLix
 		/// Compares post numbers. An empty list counts as 0, so the master wins when nothing came
 		/// after it. Ties go to the audience.
 		/// </summary>
-		public Kris CheckLatestPoster() {
+		public PosterType CheckLatestPoster() {
 			int master = resCurrentMaster.nRes;
 			int querist = 0;
 			int audience = 0;
@@ -109,12 +109,12 @@ namespace EvdeLix
 			querist = ((listResQuerist.Count > 0) ? listResQuerist.Last.Value.nRes : 0);
 			audience = ((listResAudience.Count > 0) ? listResAudience.Last.Value.nRes : 0);
 			if (master > querist && master > audience) {
-				return Kris.PTYPE_MASTER;
+				return PosterType.PTYPE_MASTER;
 			}
 			if (querist > audience) {
-				return Kris.PTYPE_QUERIST;
+				return PosterType.PTYPE_QUERIST;
 			}
-			return Kris.PTYPE_AUDIENCE;
+			return PosterType.PTYPE_AUDIENCE;
 		}
 
 		/// <summary>
@@ -135,7 +135,7 @@ namespace EvdeLix
 				return false;
 			}
 			Get(webReqCurrent);
-			if (stat != Sanctus.STAT_OK) {
+			if (stat != Status.STAT_OK) {
 				return false;
 			}
 
@@ -169,7 +169,7 @@ namespace EvdeLix
 		/// </summary>
 		void Get(HttpWebRequest req)
 		{
-			stat = Sanctus.STAT_ERROR;
+			stat = Status.STAT_ERROR;
 			try {
 				webResCurrent = (HttpWebResponse)req.GetResponse();
 			} catch (WebException e) {
@@ -190,11 +190,11 @@ namespace EvdeLix
                         textSource = sr.ReadToEnd();
                         sr.Close();
                         stm.Close();
-					stat = Sanctus.STAT_OK;
+					stat = Status.STAT_OK;
 					break;
                     }
 			case HttpStatusCode.NotModified:
-					stat = Sanctus.STAT_NOTMODIFIED;
+					stat = Status.STAT_NOTMODIFIED;
 					break;
 			}
 			webResCurrent.Close();
@@ -208,7 +208,7 @@ namespace EvdeLix
 			}
 
 			Get(webReqSubback);
-			if (stat != Sanctus.STAT_OK) {
+			if (stat != Status.STAT_OK) {
 				return;
 			}
 
@@ -375,14 +375,14 @@ namespace EvdeLix
 			public string strBody;
 		}
 
-		public enum Kris {
+		public enum PosterType {
 			PTYPE_UNKNOWN,
 			PTYPE_MASTER,
 			PTYPE_QUERIST,
 			PTYPE_AUDIENCE,
 		}
 
-		public enum Sanctus {
+		public enum Status {
 			STAT_UNKNOWN,
 			STAT_OK,
 			STAT_ERROR,

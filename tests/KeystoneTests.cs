@@ -72,7 +72,7 @@ namespace EvdeLix.Tests
 			Assert.Equal("line1 \n>>2 ok", keystone.GetCurrentMasterBody());
 			Assert.Equal(new[] { 4 }, Numbers(keystone.GetCurrentQuerist()));
 			Assert.Equal(new[] { 5 }, Numbers(keystone.GetCurrentAudience()));
-			Assert.Equal(Keystone.Kris.PTYPE_AUDIENCE, keystone.CheckLatestPoster());
+			Assert.Equal(Keystone.PosterType.PTYPE_AUDIENCE, keystone.CheckLatestPoster());
 			Assert.False(keystone.Update());
 
 			Append("質問者", "", "q3");
@@ -84,7 +84,7 @@ namespace EvdeLix.Tests
 			Assert.Equal("[7] 解説 ◆Kai", keystone.GetCurrentMasterName());
 			Assert.Empty(keystone.GetCurrentQuerist());
 			Assert.Empty(keystone.GetCurrentAudience());
-			Assert.Equal(Keystone.Kris.PTYPE_MASTER, keystone.CheckLatestPoster());
+			Assert.Equal(Keystone.PosterType.PTYPE_MASTER, keystone.CheckLatestPoster());
 			Assert.Equal("\\\\>>7", keystone.MakeHyperLink(">>7"));
 		}
 
@@ -115,7 +115,7 @@ namespace EvdeLix.Tests
 			Assert.True(keystone.Update());
 			Assert.Equal(new[] { 5, 8 }, Numbers(keystone.GetCurrentQuerist()));
 			Assert.Equal(new[] { 6, 7 }, Numbers(keystone.GetCurrentAudience()));
-			Assert.Equal(Keystone.Kris.PTYPE_QUERIST, keystone.CheckLatestPoster());
+			Assert.Equal(Keystone.PosterType.PTYPE_QUERIST, keystone.CheckLatestPoster());
 		}
 
 		[Fact]
