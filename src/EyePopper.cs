@@ -17,13 +17,13 @@ namespace EvdeLix
 		Keystone keystone;
 
 		public EyePopper() {
-			Keystone.Solonaway solona = new Keystone.Solonaway();
-			solona.uriSubback = ConfigurationManager.AppSettings["uriSubback"];
-			solona.uriThreadBase = ConfigurationManager.AppSettings["uriThreadBase"];
-			solona.keysThread = ReadKeys("keysThread");
-			solona.keysMaster = ReadKeys("keysMaster");
-			solona.keysQuerist = ReadKeys("keysQuerist");
-			keystone = new Keystone(solona);
+			Keystone.Settings settings = new Keystone.Settings();
+			settings.uriSubback = ConfigurationManager.AppSettings["uriSubback"];
+			settings.uriThreadBase = ConfigurationManager.AppSettings["uriThreadBase"];
+			settings.keysThread = ReadKeys("keysThread");
+			settings.keysMaster = ReadKeys("keysMaster");
+			settings.keysQuerist = ReadKeys("keysQuerist");
+			keystone = new Keystone(settings);
 
 			ContextMenu menu = new ContextMenu();
 			menu.MenuItems.Add("終了", OnExit);

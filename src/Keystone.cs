@@ -27,7 +27,7 @@ namespace EvdeLix
 		HttpWebRequest webReqCurrent;
 		HttpWebResponse webResCurrent;
 		Res resCurrentMaster;
-		Solonaway solona;
+		Settings settings;
 		
 		LinkedList<Res> listRes;
 		LinkedList<Res> listResQuerist;
@@ -40,7 +40,7 @@ namespace EvdeLix
 		Regex rexHeaderFilter;
 		Regex rexTrailerFilter;
 
-		public Keystone(Solonaway param) {
+		public Keystone(Settings param) {
 			uriThread = null;
 			textSource = null;
 			strTitle = null;
@@ -54,7 +54,7 @@ namespace EvdeLix
 			webResCurrent = null;
 			resCurrentMaster = null;
 
-			solona = param;
+			settings = param;
 
 			listRes = new LinkedList<Res>();
 			listResQuerist = null;
@@ -130,7 +130,7 @@ namespace EvdeLix
 			nOldTotalRes = nTotalRes;
 
 			// Removes "l50" from the link taken from the list page before fetching.
-			webReqCurrent = Request(solona.uriThreadBase + uriThread.Replace("l50", ""));
+			webReqCurrent = Request(settings.uriThreadBase + uriThread.Replace("l50", ""));
 			if (webReqCurrent == null) {
 				return false;
 			}
@@ -202,7 +202,7 @@ namespace EvdeLix
 
 		void PickupThread()
 		{
-			webReqSubback = Request(solona.uriSubback);
+			webReqSubback = Request(settings.uriSubback);
 			if (webReqSubback == null) {
 				return;
 			}
@@ -215,7 +215,7 @@ namespace EvdeLix
 			Match match = rexLinkFilter.Match(textSource);
 			while (match.Success) {
 				// subbackから現在はやってる該当のスレッドを見つける
-				if (CheckKeys(match.Value, solona.keysThread)) {
+				if (CheckKeys(match.Value, settings.keysThread)) {
 					uriThread = match.Groups[1].Value;
 
 					Match matchTitle = rexTitleFilter.Match(match.Groups[2].Value);
@@ -269,7 +269,7 @@ namespace EvdeLix
 			while (itr.MoveNext()) {
 				Res res = itr.Current;
 				// 解説者キーワード入りのレス
-				if (CheckKeys2(res.strName, solona.keysMaster)) {
+				if (CheckKeys2(res.strName, settings.keysMaster)) {
 					resCurrentMaster = res;
 					break;
 				}
@@ -286,7 +286,7 @@ namespace EvdeLix
 				if (res.nRes <= resCurrentMaster.nRes)
 					continue;
 				// 質問者キーワード入りのレス
-				if (CheckKeys2(res.strName, solona.keysQuerist)) {
+				if (CheckKeys2(res.strName, settings.keysQuerist)) {
 					// The list is read newest first and filled from the front, so it ends up in
 					// ascending order.
 					listResQuerist.AddFirst(res);
@@ -304,8 +304,8 @@ namespace EvdeLix
 				if (res.nRes <= resCurrentMaster.nRes)
 					continue;
 				// 名前欄のキーワードでMaster/Querist に見つからないレス
-				if (! CheckKeys2(res.strName, solona.keysMaster)
-					&& ! CheckKeys2(res.strName, solona.keysQuerist)) {
+				if (! CheckKeys2(res.strName, settings.keysMaster)
+					&& ! CheckKeys2(res.strName, settings.keysQuerist)) {
 					listResAudience.AddFirst(res);
 				}
 			}
@@ -356,7 +356,7 @@ namespace EvdeLix
 			return bMatch;
 		}
 
-		public class Solonaway {
+		public class Settings {
 		    public string uriSubback;
 		    public string uriThreadBase;
 		    public List<string> keysThread;

@@ -8,7 +8,7 @@ using Xunit;
 namespace EvdeLix.Tests
 {
 	/// <summary>
-	/// Runs Keystone against the board stand-in, with a Solonaway filled as EyePopper fills it.
+	/// Runs Keystone against the board stand-in, with Settings filled as EyePopper fills them.
 	/// </summary>
 	public class KeystoneTests
 	{
@@ -18,7 +18,7 @@ namespace EvdeLix.Tests
 		/// Serves one thread titled "解説 実況スレ" beside a decoy thread, and returns the settings
 		/// that find it.
 		/// </summary>
-		Keystone.Solonaway StartBoard(string strQuerist, params string[] listPost)
+		Keystone.Settings StartBoard(string strQuerist, params string[] listPost)
 		{
 			strFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 			Directory.CreateDirectory(strFolder);
@@ -32,13 +32,13 @@ namespace EvdeLix.Tests
 			probe.Stop();
 			BoardServer.Board.Start(strPrefix, strFolder);
 
-			Keystone.Solonaway solona = new Keystone.Solonaway();
-			solona.uriSubback = strPrefix + "board/subback.html";
-			solona.uriThreadBase = strPrefix + "test/read.cgi/board/";
-			solona.keysThread = new List<string>("実況,解説".Split(','));
-			solona.keysMaster = new List<string>("◆Kai".Split(','));
-			solona.keysQuerist = new List<string>(strQuerist.Split(','));
-			return solona;
+			Keystone.Settings settings = new Keystone.Settings();
+			settings.uriSubback = strPrefix + "board/subback.html";
+			settings.uriThreadBase = strPrefix + "test/read.cgi/board/";
+			settings.keysThread = new List<string>("実況,解説".Split(','));
+			settings.keysMaster = new List<string>("◆Kai".Split(','));
+			settings.keysQuerist = new List<string>(strQuerist.Split(','));
+			return settings;
 		}
 
 		static string Post(string strName, string strMail, string strBody)
@@ -121,9 +121,9 @@ namespace EvdeLix.Tests
 		[Fact]
 		public void KeywordsFittingNoThreadFindNothing()
 		{
-			Keystone.Solonaway solona = StartBoard("質問", Post("解説 ◆Kai", "", "hello"));
-			solona.keysThread.Add("将棋");
-			Keystone keystone = new Keystone(solona);
+			Keystone.Settings settings = StartBoard("質問", Post("解説 ◆Kai", "", "hello"));
+			settings.keysThread.Add("将棋");
+			Keystone keystone = new Keystone(settings);
 			Assert.Null(keystone.GetTitle());
 			Assert.False(keystone.Update());
 		}
@@ -131,8 +131,8 @@ namespace EvdeLix.Tests
 		[Fact]
 		public void FailedFetchOrNoCommentatorPopsNothing()
 		{
-			Keystone.Solonaway solona = StartBoard("質問", Post("名無しさん", "", "start"));
-			Keystone keystone = new Keystone(solona);
+			Keystone.Settings settings = StartBoard("質問", Post("名無しさん", "", "start"));
+			Keystone keystone = new Keystone(settings);
 			Append("名無しさん", "sage", "wait");
 			Assert.False(keystone.Update());
 			Append("解説 ◆Kai", "", "hello");
@@ -140,16 +140,16 @@ namespace EvdeLix.Tests
 			Assert.Equal("[3] 解説 ◆Kai", keystone.GetCurrentMasterName());
 
 			// A base that names no thread gets 404 for the thread page.
-			solona.uriThreadBase += "0";
+			settings.uriThreadBase += "0";
 			Append("名無しさん", "sage", "r1");
 			Assert.False(keystone.Update());
 
 			// Nothing listens here any more once the probe has stopped.
 			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
-			solona.uriSubback = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/board/subback.html";
+			settings.uriSubback = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/board/subback.html";
 			probe.Stop();
-			Keystone keystoneDown = new Keystone(solona);
+			Keystone keystoneDown = new Keystone(settings);
 			Assert.Null(keystoneDown.GetTitle());
 			Assert.False(keystoneDown.Update());
 		}
